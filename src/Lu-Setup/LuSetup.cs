@@ -6,6 +6,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Management;
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -167,7 +168,7 @@ class Setup
 
     void Step(string text) { Log(""); Log("== " + text); OnStep(text); }
     void Note(string text) { Log("   " + text); OnDetail(text); }
-    void Log(string line) { OnLog(line); foreach (string path in new[] { LogCopy, Directory.Exists(InstallDir) ? Path.Combine(InstallDir, "setup-log.txt") : null })
+    public void Log(string line) { OnLog(line); foreach (string path in new[] { LogCopy, Directory.Exists(InstallDir) ? Path.Combine(InstallDir, "setup-log.txt") : null })
         if (path != null) try { lock (gate) File.AppendAllText(path, line + "\r\n"); } catch { } }
     void Check() { if (Cancelled) throw new OperationCanceledException(); }
 
@@ -522,5 +523,112 @@ class Setup
         link.SetIconLocation(target, 0);
         link.SetDescription(description);
         ((System.Runtime.InteropServices.ComTypes.IPersistFile)link).Save(path, true);
+    }
+}
+
+/// ---------- the shell's link object (COM) ----------
+
+[ComImport, Guid("00021401-0000-0000-C000-000000000046")]
+class ShellLink { }
+
+[ComImport, InterfaceType(ComInterfaceType.InterfaceIsIUnknown), Guid("000214F9-0000-0000-C000-000000000046")]
+interface IShellLinkW
+{
+    void GetPath([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder file, int size, IntPtr findData, int flags);
+    void GetIDList(out IntPtr idList);
+    void SetIDList(IntPtr idList);
+    void GetDescription([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder name, int size);
+    void SetDescription([MarshalAs(UnmanagedType.LPWStr)] string name);
+    void GetWorkingDirectory([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder folder, int size);
+    void SetWorkingDirectory([MarshalAs(UnmanagedType.LPWStr)] string folder);
+    void GetArguments([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder args, int size);
+    void SetArguments([MarshalAs(UnmanagedType.LPWStr)] string args);
+    void GetHotkey(out short hotkey);
+    void SetHotkey(short hotkey);
+    void GetShowCmd(out int show);
+    void SetShowCmd(int show);
+    void GetIconLocation([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder path, int size, out int index);
+    void SetIconLocation([MarshalAs(UnmanagedType.LPWStr)] string path, int index);
+    void SetRelativePath([MarshalAs(UnmanagedType.LPWStr)] string path, int reserved);
+    void Resolve(IntPtr window, int flags);
+    void SetPath([MarshalAs(UnmanagedType.LPWStr)] string file);
+}
+
+/// ---------- the window ----------
+
+class SetupWindow : Form
+{
+    readonly Setup setup;
+    readonly ComboBox where = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 120 };
+    readonly Label step = new Label { AutoSize = true, MaximumSize = new Size(620, 0), Font = new Font(Control.DefaultFont, FontStyle.Bold) };
+    readonly Label detail = new Label { AutoSize = true, MaximumSize = new Size(620, 0) };
+    readonly TextBox log = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill };
+    readonly Button install = new Button { Text = "Install" }, dryRun = new Button { Text = "Dry run" }, cancel = new Button { Text = "Cancel" };
+    Thread worker;
+
+    public SetupWindow(Setup setup)
+    {
+        this.setup = setup;
+        Text = "Lu Setup";
+        ClientSize = new Size(640, 460);
+        where.Items.AddRange(new object[] { "Automatic", "Hybrid", "Processor" });
+        where.SelectedItem = setup.Where;
+        var found = new Label { AutoSize = true, Text = string.Format("Graphics: {0} {1} {2} MiB   Memory: {3} GB   Free disk: {4} GB (needs {5})\r\nInstall folder: {6}",
+            setup.Card.Kind, setup.Card.Name, setup.Card.Mib, setup.RamGb, setup.FreeGb, setup.NeedGb, setup.InstallDir) };
+        var choice = new FlowLayoutPanel { AutoSize = true };
+        choice.Controls.AddRange(new Control[] { new Label { Text = "Where Lu thinks:", AutoSize = true, Anchor = AnchorStyles.Left }, where });
+        var buttons = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft };
+        buttons.Controls.AddRange(new Control[] { cancel, dryRun, install });
+        var rows = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, Padding = new Padding(8) };
+        rows.Controls.AddRange(new Control[] { found, choice, step, detail, log, buttons });
+        for (int i = 0; i < 6; i++) rows.RowStyles.Add(i == 4 ? new RowStyle(SizeType.Percent, 100) : new RowStyle(SizeType.AutoSize));
+        Controls.Add(rows);
+
+        setup.OnStep = text => Ui(() => step.Text = text);
+        setup.OnDetail = text => Ui(() => detail.Text = text);
+        setup.OnLog = line => Ui(() => log.AppendText(line + Environment.NewLine));
+        install.Click += (s, e) => Start(false);
+        dryRun.Click += (s, e) => Start(true);
+        cancel.Click += (s, e) => { if (worker != null) setup.Stop(); else Close(); };
+        FormClosing += (s, e) => { if (worker != null) setup.Stop(); };
+    }
+
+    void Ui(Action action) { try { BeginInvoke(action); } catch (InvalidOperationException) { } }
+
+    void Start(bool dry)
+    {
+        setup.Where = (string)where.SelectedItem;
+        setup.Cancelled = false;
+        install.Enabled = dryRun.Enabled = where.Enabled = false;
+        worker = new Thread(() =>
+        {
+            string end = null;
+            try
+            {
+                if (dry) end = setup.DryRun() ? "Every download is reachable." : "Not every download is reachable; the log says which.";
+                else setup.Install();
+            }
+            catch (OperationCanceledException) { end = "Setup was cancelled; finished downloads are kept."; }
+            catch (Exception error) { end = error.Message; }
+            if (end != null) setup.Log(end);
+            Ui(() => { if (end != null) { step.Text = end; detail.Text = ""; } install.Enabled = dryRun.Enabled = where.Enabled = true; worker = null; });
+        }) { IsBackground = true };
+        worker.Start();
+    }
+}
+
+/// ---------- the start ----------
+
+static class Program
+{
+    [STAThread]
+    static void Main(string[] args)
+    {
+        int at = Array.IndexOf(args, "--site");
+        string site = at >= 0 && at + 1 < args.Length ? args[at + 1] : "https://vendor.example";
+        var setup = new Setup(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Lu"), site, null);
+        setup.LogCopy = Path.Combine(Path.GetTempPath(), "LuSetup-log.txt");
+        Application.EnableVisualStyles();
+        Application.Run(new SetupWindow(setup));
     }
 }
