@@ -17,6 +17,8 @@ using System.Windows.Forms;
 using Microsoft.VisualBasic.Devices;
 using Microsoft.Win32;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("LuSetup.Tests")]
+
 class Card
 {
     public string Kind = "Cpu";
