@@ -147,6 +147,11 @@ class Setup
 
     bool Have(string rel) { return File.Exists(Path.Combine(InstallDir, rel)); }
 
+    public string Found
+    {
+        get { return string.Format("Graphics: {0} {1} {2} MiB   Memory: {3} GB   Free disk: {4} GB (needs {5})", Card.Kind, Card.Name, Card.Mib, RamGb, FreeGb, NeedGb); }
+    }
+
     string SettingsFile { get { return Path.Combine(DataDir, "lu-settings.json"); } }
 
     string SavedWhere()
@@ -389,8 +394,7 @@ class Setup
             Log("   " + status + "  " + url);
             if (status != "200") ok = false;
         }
-        Log(string.Format("   Graphics: {0} {1} {2} MiB   Memory: {3} GB   Free disk: {4} GB (needs {5})",
-            Card.Kind, Card.Name, Card.Mib, RamGb, FreeGb, NeedGb));
+        Log("   " + Found);
         return ok;
     }
 
@@ -575,8 +579,7 @@ class SetupWindow : Form
         ClientSize = new Size(640, 460);
         where.Items.AddRange(new object[] { "Automatic", "Hybrid", "Processor" });
         where.SelectedItem = setup.Where;
-        var found = new Label { AutoSize = true, Text = string.Format("Graphics: {0} {1} {2} MiB   Memory: {3} GB   Free disk: {4} GB (needs {5})\r\nInstall folder: {6}",
-            setup.Card.Kind, setup.Card.Name, setup.Card.Mib, setup.RamGb, setup.FreeGb, setup.NeedGb, setup.InstallDir) };
+        var found = new Label { AutoSize = true, Text = setup.Found + "\r\nInstall folder: " + setup.InstallDir };
         var choice = new FlowLayoutPanel { AutoSize = true };
         choice.Controls.AddRange(new Control[] { new Label { Text = "Where Lu thinks:", AutoSize = true, Anchor = AnchorStyles.Left }, where });
         var buttons = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft };
