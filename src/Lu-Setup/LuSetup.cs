@@ -280,9 +280,9 @@ class Setup
             {
                 Check();
                 var web = error as WebException;
-                var answer = web == null ? null : web.Response as HttpWebResponse;
-                if (answer != null && answer.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
-                    try { File.Delete(part); } catch { }
+                using (var answer = web == null ? null : web.Response as HttpWebResponse)
+                    if (answer != null && answer.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
+                        try { File.Delete(part); } catch { }
                 if (attempt == 3) throw new Exception("Downloading " + name + " failed (" + error.Message + "). Run LuSetup.exe again; finished downloads are kept.");
                 Log("   " + error.Message + "; trying again");
                 Thread.Sleep(5000);
@@ -388,8 +388,8 @@ class Setup
             }
             catch (WebException e)
             {
-                var answer = e.Response as HttpWebResponse;
-                status = answer == null ? e.Status.ToString() : ((int)answer.StatusCode).ToString();
+                using (var answer = e.Response as HttpWebResponse)
+                    status = answer == null ? e.Status.ToString() : ((int)answer.StatusCode).ToString();
             }
             Log("   " + status + "  " + url);
             if (status != "200") ok = false;
