@@ -430,14 +430,14 @@ class Setup
 
         Step("Lu's app");
         CloseLu();
-        Get(Site + "/download/lu/lu-app.zip", Path.Combine(work, "lu-app.zip"), "f2d6cfe5a9c9210cfcb141e21b4deebd31e305357e2281d7f7ad021edff31da8");
+        Get(Site + "/download/lu/lu-app.zip", Path.Combine(work, "lu-app.zip"), Pins.LuAppSha);
         string appDir = Path.Combine(InstallDir, "app");
         if (Directory.Exists(appDir)) Directory.Delete(appDir, true);
         Unzip(Path.Combine(work, "lu-app.zip"), appDir);
 
         Step("Lu's model (Gemma 4 with the Love adapter, checked)");
-        Get(Site + "/download/lu/lu-base-q4_0.gguf", Path.Combine(InstallDir, @"models\lu\lu-base-q4_0.gguf"), "35f027888ab9b735398ef92e64961389961e450b60e21d822d7107804072f784");
-        Get(Site + "/download/lu/lu-adapter-f32.gguf", Path.Combine(InstallDir, @"models\lu\lu-adapter-f32.gguf"), "6595f0a5f39a62ece0aba5263e79d0376f961770e6d38ce781c266f6c483069b");
+        Get(Site + "/download/lu/lu-base-q4_0.gguf", Path.Combine(InstallDir, @"models\lu\lu-base-q4_0.gguf"), Pins.BaseSha);
+        Get(Site + "/download/lu/lu-adapter-f32.gguf", Path.Combine(InstallDir, @"models\lu\lu-adapter-f32.gguf"), Pins.AdapterSha);
 
         Step("llama.cpp (GitHub, ggml-org) for " + Card.Kind);
         string llama = Path.Combine(InstallDir, @"runtime\llama");
@@ -450,7 +450,7 @@ class Setup
 
         Step("Hearing and voice (Whisper small.en and Kokoro, checked)");
         foreach (string f in Pins.WhisperFiles)
-            Get(Pins.WhisperRepo + "/" + f, Path.Combine(InstallDir, @"models\whisper\" + f), f == "model.bin" ? "62b2a45b05ee59acb4a5341b33ee35e041395d378d418a18acfe4c9e768ee37a" : null);
+            Get(Pins.WhisperRepo + "/" + f, Path.Combine(InstallDir, @"models\whisper\" + f), f == "model.bin" ? Pins.WhisperModelSha : null);
         foreach (string[] f in Pins.VoiceFiles)
             Get(Pins.VoiceBase + "/" + f[0], Path.Combine(InstallDir, @"models\voice\" + f[0]), f[1]);
 
